@@ -16,7 +16,7 @@ internal static class JsonReading
     /// One member of an object, or <see langword="null"/> when the element is
     /// not an object or does not carry it as a value.
     /// </summary>
-    internal static JsonElement? Member(JsonElement element, string name) =>
+    internal static JsonElement? Member(this JsonElement element, string name) =>
         element.ValueKind == JsonValueKind.Object
         && element.TryGetProperty(name, out var member)
         && member.ValueKind is not JsonValueKind.Null and not JsonValueKind.Undefined
@@ -24,7 +24,7 @@ internal static class JsonReading
             : null;
 
     /// <summary>A string member, or <see langword="null"/> when it is missing or not a string.</summary>
-    internal static string? String(JsonElement element, string name) =>
+    internal static string? String(this JsonElement element, string name) =>
         Member(element, name) is { ValueKind: JsonValueKind.String } member
             ? member.GetString()
             : null;
@@ -33,7 +33,7 @@ internal static class JsonReading
     /// An integer member, whether Openprovider sent it as a JSON number or as a
     /// string.
     /// </summary>
-    internal static long? Long(JsonElement element, string name)
+    internal static long? Long(this JsonElement element, string name)
     {
         var member = Member(element, name);
 
@@ -55,7 +55,7 @@ internal static class JsonReading
     /// A decimal member, as a JSON number. Prices are money, so <c>double</c>
     /// is out: 0.1 has no exact representation in it.
     /// </summary>
-    internal static decimal? Decimal(JsonElement element, string name)
+    internal static decimal? Decimal(this JsonElement element, string name)
     {
         // Only JSON numbers are read. A price sent as the string "9.99" reads as nothing, unlike
         // Long.
@@ -68,7 +68,7 @@ internal static class JsonReading
     /// <summary>
     /// A boolean member, as a JSON boolean. Anything else is not an answer.
     /// </summary>
-    internal static bool? Bool(JsonElement element, string name)
+    internal static bool? Bool(this JsonElement element, string name)
     {
         var member = Member(element, name);
         if (member is null) return null;
@@ -86,7 +86,7 @@ internal static class JsonReading
     }
 
     /// <summary>A member holding instants Dorvalix can compare, in UTC, or <see langword="null"/>.</summary>
-    internal static DateTimeOffset? Date(JsonElement element, string name)
+    internal static DateTimeOffset? Date(this JsonElement element, string name)
     {
         var text = String(element, name);
         if (string.IsNullOrWhiteSpace(text)) return null;
@@ -104,7 +104,7 @@ internal static class JsonReading
     /// array - a degenerate payload reads as "nothing found", the same as a
     /// search that genuinely found nothing.
     /// </summary>
-    internal static IEnumerable<JsonElement> Array(JsonElement element, string name) =>
+    internal static IEnumerable<JsonElement> Array(this JsonElement element, string name) =>
         Member(element, name) is { ValueKind: JsonValueKind.Array } member
             ? member.EnumerateArray()
             : Enumerable.Empty<JsonElement>();
