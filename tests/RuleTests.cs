@@ -11,10 +11,6 @@ namespace Dorvalix.Plugins.Openprovider.Tests;
 
 public class RuleTests
 {
-    internal static readonly RegistrarContact Contact = new(
-        "Jane", "Doe", null, "jane@example.com", "+31.612345678",
-        "Main St 1", null, "Amsterdam", null, "1011AA", "NL");
-
     [Theory]
     [InlineData("Bücher.de", "xn--bcher-kva", "de")]
     [InlineData("example.co.uk.", "example", "co.uk")]
@@ -50,7 +46,7 @@ public class RuleTests
     [InlineData("+31.612345678", null, "NLD", false)]
     public void ContactNeedsAPhoneAndATwoLetterCountry(string phone, int? callingCode, string country, bool valid)
     {
-        var contact = Contact with
+        var contact = StandIn.Contact with
         {
             Phone = phone,
             Country = country,
