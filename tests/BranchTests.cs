@@ -10,8 +10,6 @@ namespace Dorvalix.Plugins.Openprovider.Tests;
 /// <summary>The branches the jobs rest on: repeats, tokens, refusals and input refused before any request.</summary>
 public class BranchTests : StandIn
 {
-    private static readonly RegistrarDnsRecord Www = new(null, RegistrarDnsRecordType.A, "www", "192.0.2.10", 3600, null);
-
     [Fact]
     public async Task RepeatedOrdersAnswerAlreadyDoneWithoutAnotherOrderOrHandle()
     {

@@ -7,8 +7,6 @@ namespace Dorvalix.Plugins.Openprovider.Tests;
 /// <summary>One test a job of the plug-in, each checked against the stand-in's state.</summary>
 public class JobTests : StandIn
 {
-    private static readonly RegistrarDnsRecord Www = new(null, RegistrarDnsRecordType.A, "www", "192.0.2.10", 3600, null);
-
     [Fact]
     public async Task TestConnectionSignsInOnlyWithTheRightPassword()
     {

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Dorvalix.Example;
+using Dorvalix.Sdk.Plugins.Enums;
 using Dorvalix.Sdk.Plugins.Registrar;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,7 +19,7 @@ public abstract class StandIn : IAsyncLifetime
         "Jane", "Doe", null, "jane@example.com", "+31.612345678",
         "Main St 1", null, "Amsterdam", null, "1011AA", "NL");
 
-    protected const string Password = "stand-in-password";
+    internal static readonly RegistrarDnsRecord Www = new(null, RegistrarDnsRecordType.A, "www", "192.0.2.10", 3600, null);
 
     private readonly string _certificateFile = Path.GetTempFileName();
     private WebApplication _app = null!;
@@ -37,7 +38,7 @@ public abstract class StandIn : IAsyncLifetime
             ["--urls", "https://127.0.0.1:0", "--CertFile", _certificateFile, "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
         State = _app.Services.GetRequiredService<ApiState>();
-        Connection = new RegistrarConnection("reseller", Password, _app.Urls.Single() + "/v1/", true, null);
+        Connection = new RegistrarConnection("reseller", "stand-in-password", _app.Urls.Single() + "/v1/", true, null);
         Transport = new CertificateTransport(_certificateFile);
         Plugin = new OpenproviderRegistrarPlugin(Transport, NullLogger<OpenproviderRegistrarPlugin>.Instance);
     }
