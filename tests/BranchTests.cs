@@ -29,7 +29,7 @@ public class BranchTests : StandIn
     public async Task RepeatedRenewalWithinTheKnownExpiryIsAlreadyDone()
     {
         var domain = await RegisterAsync();
-        var known = DateTimeOffset.Parse((string)Stored(domain)["expiration_date"]! + "Z");
+        var known = StoredDate(domain, "expiration_date");
         await Plugin.RenewAsync(new(Connection, domain, 1, known), default);
 
         var again = await Plugin.RenewAsync(new(Connection, domain, 1, known), default);

@@ -62,12 +62,12 @@ public class JobTests : StandIn
     public async Task RenewMovesTheExpiryByTheYears()
     {
         var domain = await RegisterAsync();
-        var before = DateTimeOffset.Parse((string)Stored(domain)["expiration_date"]!);
+        var before = StoredDate(domain, "expiration_date");
 
         var renewed = await Plugin.RenewAsync(new(Connection, domain, 3, before), default);
 
         Assert.Equal(ResultOutcome.Done, renewed.Outcome);
-        Assert.Equal(before.AddYears(3), DateTimeOffset.Parse((string)Stored(domain)["expiration_date"]!));
+        Assert.Equal(before.AddYears(3), StoredDate(domain, "expiration_date"));
     }
 
     [Fact]
@@ -77,7 +77,7 @@ public class JobTests : StandIn
 
         var order = await Plugin.CheckDomainActiveAsync(On(domain), default);
 
-        Assert.Equal(new RegistrarOrder(domain.RegistrarRef, DateTimeOffset.Parse((string)Stored(domain)["expiration_date"]! + "Z"), false), order.Value);
+        Assert.Equal(new RegistrarOrder(domain.RegistrarRef, StoredDate(domain, "expiration_date"), false), order.Value);
     }
 
     [Fact]
@@ -231,14 +231,13 @@ public class JobTests : StandIn
     public async Task GetWhoisNamesTheRegistrantAndDates()
     {
         var domain = await RegisterAsync();
-        var stored = Stored(domain);
 
         var whois = await Plugin.GetWhoisAsync(new(Connection, "my-shop.com"), default);
 
         Assert.Equal(
             new RegistrarWhois("Openprovider", "Jane Doe",
-                DateTimeOffset.Parse((string)stored["creation_date"]! + "Z"),
-                DateTimeOffset.Parse((string)stored["expiration_date"]! + "Z")),
+                StoredDate(domain, "creation_date"),
+                StoredDate(domain, "expiration_date")),
             whois.Value);
     }
 }

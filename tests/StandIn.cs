@@ -67,4 +67,8 @@ public abstract class StandIn : IAsyncLifetime
     /// <summary>The stand-in's own record of a domain.</summary>
     protected JsonObject Stored(RegistrarDomain domain) =>
         State.Domains.Single(stored => (long)stored["id"]! == long.Parse(domain.RegistrarRef));
+
+    /// <summary>One of the stand-in's dates of a domain, which it keeps in UTC.</summary>
+    protected DateTimeOffset StoredDate(RegistrarDomain domain, string field) =>
+        DateTimeOffset.Parse((string)Stored(domain)[field]! + "Z");
 }
