@@ -1,6 +1,9 @@
+using System.Net;
 using Dorvalix.Sdk.Plugins.Enums;
+using Dorvalix.Sdk.Plugins.Http;
 using Dorvalix.Sdk.Plugins.Registrar;
 using Dorvalix.Sdk.Plugins.Results;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Dorvalix.Plugins.Openprovider.Tests;
 
@@ -12,9 +15,12 @@ public class JobTests : StandIn
     {
         var connected = await Plugin.TestConnectionAsync(new(Connection), default);
         var refused = await Plugin.TestConnectionAsync(new(Connection with { ApiKey = "another" }), default);
+        var stringCode = await new OpenproviderRegistrarPlugin(new StringCodeRefusal(), NullLogger<OpenproviderRegistrarPlugin>.Instance)
+            .TestConnectionAsync(new(Connection), default);
 
         Assert.True(connected.IsConnected);
         Assert.Equal(PanelConnectionOutcome.AuthenticationFailed, refused.Outcome);
+        Assert.Equal(PanelConnectionOutcome.AuthenticationFailed, stringCode.Outcome);
     }
 
     [Fact]
@@ -239,5 +245,18 @@ public class JobTests : StandIn
                 StoredDate(domain, "creation_date"),
                 StoredDate(domain, "expiration_date")),
             whois.Value);
+    }
+
+    /// <summary>A transport whose every answer is a 401 whose code is a string, not a number.</summary>
+    private sealed class StringCodeRefusal : HttpMessageHandler, IPanelTransport
+    {
+        public HttpClient CreateClient() => new(this, disposeHandler: false);
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized)
+            {
+                RequestMessage = request,
+                Content = new StringContent("""{"code":"196"}"""),
+            });
     }
 }

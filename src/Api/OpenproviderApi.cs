@@ -288,10 +288,12 @@ internal sealed class OpenproviderApi
             using var document = JsonDocument.Parse(bytes);
             var root = document.RootElement;
 
-            // Only an object whose code property reads as an int is a reply. Valid JSON of any
-            // other shape is unusable unless the status is 401.
+            // Only an object whose code property is a number that reads as an int is a reply.
+            // Valid JSON of any other shape, a code given as a string or null among it, is
+            // unusable unless the status is 401.
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("code", out var codeElement)
+                || codeElement.ValueKind != JsonValueKind.Number
                 || !codeElement.TryGetInt32(out var code))
             {
                 if (status != HttpStatusCode.Unauthorized)

@@ -8,7 +8,7 @@ namespace Dorvalix.Plugins.Openprovider.Api;
 /// answer carries, and the data it carries alongside it. The single home of that reading.
 /// </summary>
 /// <param name="Code">The numeric value the body's code field holds — or, where a 401 carried
-/// no code at all, <see cref="OpenproviderErrorCodes.AuthenticationFailed"/>.</param>
+/// no code that reads as one, <see cref="OpenproviderErrorCodes.AuthenticationFailed"/>.</param>
 /// <param name="Data">The body's data field, a clone that outlives the document it was read from;
 /// an empty element when there was none to read.</param>
 internal sealed record OpenproviderReply(HttpStatusCode Status, int Code, JsonElement Data)
