@@ -16,19 +16,29 @@ internal static class RefusalMapper
     /// </summary>
     internal static RegistrarRefusalReason ToReason(int code) => code switch
     {
-        310 or 920 => RegistrarRefusalReason.DomainTaken,
+        OpenproviderErrorCodes.CreditTooLow or OpenproviderErrorCodes.BalanceTooLow =>
+            RegistrarRefusalReason.DomainTaken,
 
-        318 or 352 or 358 => RegistrarRefusalReason.DomainReserved,
+        OpenproviderErrorCodes.AuthCodeMissing or OpenproviderErrorCodes.AuthCodeExpired
+            or OpenproviderErrorCodes.AuthCodeIncorrect => RegistrarRefusalReason.DomainReserved,
 
-        322 or 328 or 369 or 19004 => RegistrarRefusalReason.ExtensionNotSupported,
+        OpenproviderErrorCodes.ExtensionNotTransferable or OpenproviderErrorCodes.DomainLocked
+            or OpenproviderErrorCodes.TransferProhibited or OpenproviderErrorCodes.TransferTooSoon =>
+            RegistrarRefusalReason.ExtensionNotSupported,
 
-        222 or 224 or 226 or 227 => RegistrarRefusalReason.MissingInformation,
+        OpenproviderErrorCodes.NameserverDuplicate or OpenproviderErrorCodes.NameserverUnknown
+            or OpenproviderErrorCodes.NameserverHostInvalid or OpenproviderErrorCodes.NameserverAddressInvalid =>
+            RegistrarRefusalReason.MissingInformation,
 
-        176 or 193 or 195 => RegistrarRefusalReason.DomainChanged,
+        OpenproviderErrorCodes.CustomerNotFound or OpenproviderErrorCodes.HandleUnknown
+            or OpenproviderErrorCodes.HandleInvalid => RegistrarRefusalReason.DomainChanged,
 
-        307 or 15001 => RegistrarRefusalReason.NotFound,
+        OpenproviderErrorCodes.ExtensionUnknown or OpenproviderErrorCodes.ExtensionNotEnabled =>
+            RegistrarRefusalReason.NotFound,
 
-        311 or 326 or 346 or 362 => RegistrarRefusalReason.InvalidDomain,
+        OpenproviderErrorCodes.DomainNotFree or OpenproviderErrorCodes.DomainAlreadyInAccount
+            or OpenproviderErrorCodes.DuplicateDomain or OpenproviderErrorCodes.DomainAlreadyAtOpenprovider =>
+            RegistrarRefusalReason.InvalidDomain,
 
         _ when OpenproviderErrorCodes.IsAuthentication(code) =>
             RegistrarRefusalReason.RegistrarMisconfigured,
