@@ -790,7 +790,7 @@ public sealed class OpenproviderRegistrarPlugin : IRegistrarWhoisPlugin
     }
 
     /// <inheritdoc />
-    public async Task<Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult> TestConnectionAsync(
+    public async Task<PanelConnectionTestResult> TestConnectionAsync(
         RegistrarTestConnectionContext context,
         CancellationToken ct)
     {
@@ -799,8 +799,7 @@ public sealed class OpenproviderRegistrarPlugin : IRegistrarWhoisPlugin
         // never contacted.
         if (OpenproviderEndpoint.Resolve(context.Connection) is not { } credentials)
         {
-            return Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult.Failed(
-                Dorvalix.Sdk.Plugins.Enums.PanelConnectionOutcome.ConfigurationInvalid);
+            return PanelConnectionTestResult.Failed(PanelConnectionOutcome.ConfigurationInvalid);
         }
 
         try
@@ -808,22 +807,19 @@ public sealed class OpenproviderRegistrarPlugin : IRegistrarWhoisPlugin
             // Only a login is tried. Exceptions other than the three caught below reach the
             // caller.
             await _api.LoginAsync(credentials, ct);
-            return Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult.Connected();
+            return PanelConnectionTestResult.Connected();
         }
         catch (OpenproviderAuthenticationException)
         {
-            return Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult.Failed(
-                Dorvalix.Sdk.Plugins.Enums.PanelConnectionOutcome.AuthenticationFailed);
+            return PanelConnectionTestResult.Failed(PanelConnectionOutcome.AuthenticationFailed);
         }
         catch (OpenproviderUnavailableException)
         {
-            return Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult.Failed(
-                Dorvalix.Sdk.Plugins.Enums.PanelConnectionOutcome.ConnectionFailed);
+            return PanelConnectionTestResult.Failed(PanelConnectionOutcome.ConnectionFailed);
         }
         catch (PluginHttpException)
         {
-            return Dorvalix.Sdk.Plugins.Provisioning.PanelConnectionTestResult.Failed(
-                Dorvalix.Sdk.Plugins.Enums.PanelConnectionOutcome.ConnectionFailed);
+            return PanelConnectionTestResult.Failed(PanelConnectionOutcome.ConnectionFailed);
         }
     }
 
