@@ -13,7 +13,7 @@ internal sealed record DomainLookup(OpenproviderDomain? Domain, int RefusalCode)
     /// <summary>
     /// The code is 0, so IsRefused is false: a missing domain is a checked answer, not a refusal.
     /// </summary>
-    internal static DomainLookup Missing { get; } = new((OpenproviderDomain?)null, 0);
+    internal static DomainLookup Missing { get; } = new(null, 0);
 
     internal bool IsRefused => RefusalCode != 0;
 }
