@@ -269,9 +269,9 @@ internal sealed record OpenproviderDomain(
             return null;
         }
 
-        var tld = domain.Value.String("name");
+        var name = domain.Value.String("name");
         var extension = domain.Value.String("extension");
-        if (string.IsNullOrWhiteSpace(tld) || string.IsNullOrWhiteSpace(extension))
+        if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(extension))
         {
             return null;
         }
@@ -287,7 +287,7 @@ internal sealed record OpenproviderDomain(
         // which is the form compared in the lookups.
         return new OpenproviderDomain(
             id.Value,
-            (tld + "." + extension).ToLowerInvariant(),
+            (name + "." + extension).ToLowerInvariant(),
             data.String("status"),
             data.Date("creation_date"),
             data.Date("expiration_date"),
